@@ -23,7 +23,8 @@ namespace VSGeneric
 
         public provider GetProviderFromConfigFile()
         {
-            return provider.sqlserver;
+            Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            return (provider)Enum.Parse(typeof(provider), config.AppSettings.Settings["provider"].Value);
         }
 
         public IDbConnection GetConnectionInterface()
