@@ -79,12 +79,11 @@ namespace VSGeneric
 
         public DbConnection GetInitializedConnectionBaseClass()
         {
-            DbConnection thisConnection = null;
             ConnectionStringSettings settings = ConfigurationManager.ConnectionStrings["Publications"];
             // ProviderName must be an invariant name registered with DbProviderFactories, or
             // GetFactory throws.
             DbProviderFactory f = DbProviderFactories.GetFactory(settings.ProviderName);
-            thisConnection = f.CreateConnection();
+            DbConnection thisConnection = f.CreateConnection();
             thisConnection.ConnectionString = settings.ConnectionString;
             return thisConnection;
         }
@@ -96,13 +95,11 @@ namespace VSGeneric
             if (f.CanCreateDataSourceEnumerator)
             {
                 DbDataSourceEnumerator e = f.CreateDataSourceEnumerator();
-                DataTable t;
-                t = e.GetDataSources();
+                DataTable t = e.GetDataSources();
 
                 // For this test, let's just grab the first row.
-                int i = 0;
                 // Throws if the enumerator found no servers, since row 0 does not exist.
-                DataRow r = t.Rows[i];
+                DataRow r = t.Rows[0];
                 string datasource = (string)r["ServerName"];
 
                 // Named instances are addressed as server\instance; a DBNull instance means the
